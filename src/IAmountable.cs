@@ -1,0 +1,10 @@
+namespace BankTerminalConnector
+{
+    /// <summary>
+    /// Amount is exposed as a string.
+    /// </summary>
+    public interface IAmountable
+    {
+        string Amount { get; set; }
+    }
+}

@@ -9,7 +9,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;

@@ -1,12 +1,10 @@
 using System;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Devices;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
 using System.Threading.Tasks;
 using System.Threading;
@@ -17,7 +15,6 @@ using BankTerminalConnector.Db;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using BankTerminalConnector.CommonEntities;
 using System.Text.RegularExpressions;
 
 namespace BankTerminalConnector
@@ -236,7 +233,7 @@ namespace BankTerminalConnector
             // The result and receipt text are stored whether the payment succeeded or failed.
             BankConnectorPlugin.paymentOrderResultsProvider.EditPaymentEntity(oprId, x =>
             {
-                x.resultType = result.isSuccess() ? PaymentOnTerminalStatus.Success : PaymentOnTerminalStatus.Fail;
+                x.resultType = result.isSuccess() ? PaymentOnTerminalStatus.Success : PaymentOnTerminalStatus.Failed;
                 x.PrintData = result.Text;
             });
             if (!result.isSuccess())
@@ -293,7 +290,7 @@ namespace BankTerminalConnector
             var terminalAndMerchant = TerminalSelector.GetTerminalAndMerchant(TerminalSettingsHandler.TerminalBindingFlag == BindingType.ByCashRegister ? pointOfSale.Name : PluginContext.Operations.GetPaymentTypeById(paymentTypeId).Name, 1, viewManager);
             ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(terminalAndMerchant.Item1);
             var merchant = terminalAndMerchant.Item2;
-            var result = terminal.ReturnPay(sum, merchant?.Id, rrn: rrn);
+            var result = terminal.ReturnPay(sum, merchant?.Id, previousRrnTransaction: rrn);
             if (!result.isSuccess())
             {
                 throw new PaymentActionFailedException(result.Error);

@@ -1,5 +1,4 @@
 using Resto.Front.Api;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Data.Device.Results;
 using Resto.Front.Api.Data.Device.Tasks;

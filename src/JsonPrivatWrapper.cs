@@ -1,6 +1,4 @@
 using BankTerminalConnector.Db;
-using BankTerminalConnector.Dialogs;
-using BankTerminalConnector.Models;
 using BankTerminalConnector.Settings.Models;
 using FiscalPlugin;
 using System;

@@ -2,7 +2,6 @@ using System.Data.SQLite;
 using System.Security.Cryptography;
 using System.ComponentModel.DataAnnotations;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.View;
 using System.Timers;
 
 namespace BankTerminalConnector

@@ -28,6 +28,11 @@ namespace BankTerminalConnector
 		/// <summary>
 		/// Время ожидания истекло.
 		/// </summary>
-		Timeout = 4
+		Timeout = 4,
+
+		/// <summary>
+		/// Банк или терминал отклонил операцию.
+		/// </summary>
+		BankError = 5
 	}
 }

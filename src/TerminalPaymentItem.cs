@@ -1,9 +1,6 @@
 using BankTerminalConnector.Db;
-using BankTerminalConnector.Services;
 using BankTerminalConnector.Settings;
-using BankTerminalConnector.Utils;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.UI;

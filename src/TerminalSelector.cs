@@ -68,7 +68,7 @@ namespace BankTerminalConnector
                 return (filteredTerm2Bind, filteredTerm2Bind.Merchants.FirstOrDefault(merch => merch.BindingSign == bindingSign));
             }
 
-            throw new OperationCanceledException("Термінал для " + (terminalsSettings.BindingType == Settings.Models.BindingType.ByPaymentType ? "даного типу оплати" : "даної каси") + " не знайдено");
+            throw new OperationCanceledException("Термінал для " + (terminalsSettings.BindingType == Settings.BindingType.ByPayment ? "даного типу оплати" : "даної каси") + " не знайдено");
         }
     
         public static bool NeedManualTerminalSelection(string bindingSign)

@@ -1,5 +1,4 @@
 using BankTerminalConnector.Db;
-using BankTerminalConnector.Logic;
 using Resto.Front.Api;
 using Resto.Front.Api.UI;
 using System;
@@ -20,7 +19,7 @@ namespace BankTerminalConnector {
     static Action<Guid> AfterSuccessPaymentAction = (orderId) => { };
     static Action<Guid> AfterFailedPaymentAction = (orderId) => { };
 
-    public static void AddPaymentTask(ITerminalWrapper terminal, TerminalPaymentItem paymentItem, IOperationService operationService, IViewManager viewManager) {
+    public static void AddPaymentTask(ITerminalWrapper terminal, TerminalPaymentItem paymentItem, IOperationService operationService, IViewManager viewManager = null) {
       Logger.Info("AddPaymentTask");
 
       var terminalInQueueFinded = terminalQueueDictionary.FirstOrDefault(x => x.Key == terminal);

@@ -1,4 +1,3 @@
-using Pos.Front.OperationsListPlugins.Archivator;
 using System.Data.Common;
 using System.Data.Entity;
 using System.Data.SQLite;

@@ -39,6 +39,8 @@ namespace BankTerminalConnector
                 // The payment system is registered before the settings and database are set up,
                 // and its subscription is kept so Dispose removes it.
                 subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(new BankPaymentProcessor()));
+                subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(new ITestPaymentPocessor()));
+                subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
 
                 TerminalSettingsHandler.InitSettings(pathToCashserverConfigFolder);
                 DbCreator.InitilizeDB(DatabaseContext.PathToDb);
@@ -68,7 +70,19 @@ namespace BankTerminalConnector
                         true,
                         delegate (ValueTuple<IOrder, IOperationService, IViewManager, ValueTuple<Guid, string, bool, string>> x)
                         {
-                            return;
+                            // The slip of the order's payment that succeeded on a terminal goes on
+                            // the order's receipt.
+                            foreach (IPaymentItem payment in x.Item1.Payments)
+                            {
+                                TerminalPaymentEntity paymentResult = paymentOrderResultsProvider.TryGetTerminalEntity(x.Item1.Id, payment.Id);
+                                if (paymentResult?.resultType == PaymentOnTerminalStatus.Success)
+                                {
+                                    SetReceipt(x.Item1.Id, GetXElementAfterCheque(paymentResult.PrintData));
+                                    x.Item3.ShowOkPopup("Транзакцію знайдено", paymentResult.PrintData);
+                                    return;
+                                }
+                            }
+                            x.Item3.ShowErrorPopup("Оплачену транзакцію на терміналі не знайдено");
                         }, null).Item2);
 
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Банк Термінал - Перевірка зв'язку з терміналом",
@@ -235,9 +249,8 @@ namespace BankTerminalConnector
         internal static XElement GetXElementAfterCheque(string bankCheque)
         {
             XElement res = new XElement("left");
-            // Splitting on both "\r" and "\r\n" leaves a "\n" at the start of a row when lines end
-            // in "\r\n", because the single "\r" is matched first.
-            string[] charSeparators = new string[] { "\r", "\r\n" };
+            // "\r\n" is tried before the single "\r" and "\n", so each line end splits once.
+            string[] charSeparators = new string[] { "\r\n", "\r", "\n" };
             string str = "";
             if (bankCheque != null)
             {
@@ -521,7 +534,10 @@ namespace BankTerminalConnector
                                 { resultType = PaymentOnTerminalStatus.InProcess, paymentId = addedPayment.Id.ToString() });
                             // This item is created with an extra value of 3000 that the background
                             // branch does not pass.
-                            var paymentItem = new TerminalPaymentItem(ResultSum, terminalWrapper, splitedOrder.Id, res.merchant?.Id, 3000);
+                            var paymentItem = new TerminalPaymentItem(ResultSum, terminalWrapper, splitedOrder.Id, res.merchant?.Id, 3000)
+                            {
+                                PaymentId = addedPayment.Id
+                            };
                             TerminalsPaymentQueue.AddPaymentTask(terminalWrapper, paymentItem, PluginContext.Operations);
                         }
                     }

@@ -43,12 +43,13 @@ namespace BankTerminalConnector {
         //если очередь есть, запускаю следующую задачу после выполнения последней
         var lastTask = terminalInQueueFinded.Value.LastOrDefault();
         if (lastTask != null) {
-          paymentItem.PaymentTask.Start();
-
           lastTask.PaymentTask.ContinueWith(x => {
-            AfterTerminalPaymentOperation(x, paymentItem);
-            //после выполнения удаляю задачу из очереди
-            terminalInQueueFinded.Value.Remove(lastTask);
+            paymentItem.PaymentTask.Start();
+            paymentItem.PaymentTask.ContinueWith(y => {
+              AfterTerminalPaymentOperation(y, paymentItem);
+              //после выполнения удаляю задачу из очереди
+              terminalInQueueFinded.Value.Remove(paymentItem);
+            });
           });
         }
         else {

@@ -41,7 +41,7 @@ namespace BankTerminalConnector
         
         private static string pathToPrroFolder = GetPluginFolder();
         private static string pathToPrroUpdateFolder = Path.Combine(pathToPrroFolder, "Update");
-        private static String updateUrl = "https://prro.braderix.example:8990/Update/";
+        private static String updateUrl = Environment.GetEnvironmentVariable("BANKTERMINALCONNECTOR_UPDATE_URL") ?? "https://prro.braderix.example:8990/Update/";
         private static string updatePartPathUri;
         private static String updaterFile = "Updater.exe";
         private static string updaterExePath = Path.Combine(pathToPrroUpdateFolder, updaterFile);

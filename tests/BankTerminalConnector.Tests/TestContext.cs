@@ -46,6 +46,15 @@ namespace BankTerminalConnector.Tests
             DbCreator.InitilizeDB(DatabaseContext.PathToDb);
         }
 
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public void Info(string message) => Console.WriteLine(message);
         public void Warn(string message) => Console.WriteLine(message);
         public void Error(string message) => Console.WriteLine(message);

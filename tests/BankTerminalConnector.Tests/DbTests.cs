@@ -1,8 +1,6 @@
 using System;
 using System.Data.SQLite;
 using BankTerminalConnector.Db;
-using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Payments;
 using Xunit;
 
 namespace BankTerminalConnector.Tests
@@ -29,8 +27,8 @@ namespace BankTerminalConnector.Tests
             var entity = provider.TryGetTerminalEntity(orderId, paymentId);
             Assert.Equal("RRN: 123456789012", entity.PrintData);
             Assert.Equal(12.5m, entity.sum);
-            Assert.Equal(PaymentOnTerminalStatus.Success, provider.PaymentResult(new Order(orderId), new Payment(paymentId)));
-            Assert.Equal(PaymentOnTerminalStatus.NoOperation, provider.PaymentResult(new Order(orderId), new Payment(Guid.NewGuid())));
+            Assert.Equal(PaymentOnTerminalStatus.Success, provider.PaymentResult(new FakeOrder(orderId), new FakePayment(paymentId)));
+            Assert.Equal(PaymentOnTerminalStatus.NoOperation, provider.PaymentResult(new FakeOrder(orderId), new FakePayment(Guid.NewGuid())));
         }
 
         [Fact]
@@ -48,24 +46,6 @@ namespace BankTerminalConnector.Tests
                 var command = new SQLiteCommand("SELECT COUNT(*) || ':' || SUM(sum) FROM TerminalPayments", connection);
                 Assert.Equal("1:5.0", command.ExecuteScalar());
             }
-        }
-
-        private sealed class Order : IOrder
-        {
-            public Order(Guid id) => Id = id;
-            public Guid Id { get; }
-            public int Number => 1;
-            public decimal ResultSum => 0;
-            public System.Collections.Generic.IReadOnlyList<IPaymentItem> Payments => new IPaymentItem[0];
-        }
-
-        private sealed class Payment : IPaymentItem
-        {
-            public Payment(Guid id) => Id = id;
-            public Guid Id { get; }
-            public decimal Sum => 0;
-            public bool IsExternal => false;
-            public IPaymentType Type => null;
         }
     }
 }

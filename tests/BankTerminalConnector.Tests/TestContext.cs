@@ -34,6 +34,7 @@ namespace BankTerminalConnector.Tests
             Logger.SetInfoLogProvider(Console.WriteLine);
             Logger.SetWarnLogProvider(Console.WriteLine);
             Logger.SetErrorLogProvider(Console.WriteLine);
+            Settings.TerminalSettingsHandler.InitSettings(ConfigFolder);
         }
 
         /// <summary>

@@ -89,9 +89,13 @@ namespace BankTerminalConnector
                     (Action<ValueTuple<IViewManager, IReceiptPrinter>>)delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
                         IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
-                        // The first terminal is taken before the count is checked, so an empty
-                        // terminal list throws here; with more than one terminal the user picks
-                        // one, and cancelling returns -1.
+                        // With no terminal configured the user is told so; with more than one
+                        // terminal the user picks one, and cancelling returns -1.
+                        if (payments.Count == 0)
+                        {
+                            x.Item1.ShowErrorPopup("Не налаштовано банківських терміналів");
+                            return;
+                        }
                         Terminal theOnlyPayment = payments[0];
                         if (payments.Count != 1)
                         {
@@ -131,6 +135,11 @@ namespace BankTerminalConnector
                     (Action<ValueTuple<IViewManager, IReceiptPrinter>>)delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
                         IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
+                        if (payments.Count == 0)
+                        {
+                            x.Item1.ShowErrorPopup("Не налаштовано банківських терміналів");
+                            return;
+                        }
                         Terminal theOnlyPayment = payments[0];
                         if (payments.Count != 1)
                         {
@@ -175,7 +184,12 @@ namespace BankTerminalConnector
                 Logger.Error("Увага платіжний процесор не зареєстровано:");
                 Logger.Error(ex.Message);
                 Logger.Error(ex.StackTrace);
-                // Rethrown after logging so the till sees that the plug-in failed to load.
+                // What was registered is released, then the exception is rethrown so the till sees
+                // that the plug-in failed to load.
+                foreach (IDisposable disposable in subscriptions)
+                {
+                    disposable?.Dispose();
+                }
                 throw;
             }
 
@@ -356,7 +370,8 @@ namespace BankTerminalConnector
         /// <summary>
         /// Runs before a bill is printed. With a view manager the cashier is asked whether to pay
         /// by card, and the work continues on a background task so the till is not held while the
-        /// order is split and the terminal is waited on.
+        /// order is split and the terminal is waited on; what that task throws is shown as a
+        /// notification.
         /// </summary>
         public static void OnBeforeOrderBill((IOrder order, IUser user, IOperationService operationService, IViewManager viewManager) x)
         {
@@ -438,13 +453,14 @@ namespace BankTerminalConnector
                                 }
 
                                 // Only one external payment is kept per part: an earlier one is
-                                // deleted and the order is fetched again so the new payment is
-                                // added to its current state.
+                                // deleted, its sum is charged with the new payment, and the order is
+                                // fetched again so the new payment is added to its current state.
                                 IPaymentItem oldExternalPayment = splitedOrder.Payments.FirstOrDefault(paym => paym.IsExternal);
                                 if (oldExternalPayment != null)
                                 {
                                     PluginContext.Operations.DeleteExternalPaymentItem(oldExternalPayment, localWorkingOrder, PluginContext.Operations.AuthenticateByPin(pin));
                                     localWorkingOrder = PluginContext.Operations.TryGetOrderById(splitedOrder.Id);
+                                    paymentSum += oldExternalPayment.Sum;
                                 }
                                 IPaymentItem addedPayment = PluginContext.Operations.AddExternalPaymentItem(paymentSum, true, additionalData: null,
                                     null, GetPaymentTypeForUse(), localWorkingOrder, PluginContext.Operations.AuthenticateByPin(pin));
@@ -464,7 +480,7 @@ namespace BankTerminalConnector
                                 // to the same terminal are processed one after another.
                                 TerminalsPaymentQueue.AddPaymentTask(terminalWrapper, paymentItem, PluginContext.Operations);
                             }
-                        });
+                        }).ContinueWith(t => PluginContext.Operations.AddNotificationMessage(t.Exception.GetBaseException().Message, notificationSender), TaskContinuationOptions.OnlyOnFaulted);
                     }
                 }
             }
@@ -499,9 +515,9 @@ namespace BankTerminalConnector
                         }
                         foreach (var splitedOrder in splitedOrders)
                         {
-                            // Unlike the background branch, the full result sum is charged here,
-                            // since the earlier external payment was already deleted.
-                            decimal ResultSum = splitedOrder.ResultSum;
+                            // What is still unpaid on this part is charged; the earlier external
+                            // payment was already deleted, so it is not subtracted.
+                            decimal ResultSum = splitedOrder.ResultSum - splitedOrder.Payments.Select(p => p.Sum).Sum();
                             IOrder localWorkingOrder = PluginContext.Operations.TryGetOrderById(splitedOrder.Id);
                             var res = TerminalSelector.GetTerminalAndMerchant(PluginContext.Operations.NeedToSplitOrderBeforePayment(splitedOrder).PointOfSale.Name, 1);
                             Terminal terminalToUse = res.terminal;
@@ -542,7 +558,7 @@ namespace BankTerminalConnector
                         }
                     }
 
-                });
+                }).ContinueWith(t => PluginContext.Operations.AddNotificationMessage(t.Exception.GetBaseException().Message, notificationSender), TaskContinuationOptions.OnlyOnFaulted);
             }
 
         }

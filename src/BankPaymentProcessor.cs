@@ -121,9 +121,9 @@ namespace BankTerminalConnector
             decimal amount = order.ResultSum - order.Payments.Select(p => p.Sum).Sum();
 
             Logger.Info("On Payment Added");
-            // With more than one terminal configured, nothing is done here; terminal selection is
-            // left to Pay.
-            if (TerminalSettingsHandler.GetSettings().Terminals.Count() > 1)
+            // In foreground mode with more than one terminal configured, nothing is done here;
+            // terminal selection is left to Pay.
+            if (!BankConnectorPlugin.BackgroundPayments && TerminalSettingsHandler.GetSettings().Terminals.Count() > 1)
             {
                 Logger.Info($"Skip terminal ping");
                 return;
@@ -154,12 +154,13 @@ namespace BankTerminalConnector
                     throw new PaymentActionFailedException("Банківський термінал недоступний");
                 }
                 // Any earlier external item is removed first, so only one placeholder exists per
-                // order.
+                // order, and its sum is charged with this one.
                 var otherExternalPaymentItem = orderForPaymentInternal.Payments.FirstOrDefault(paym => paym.IsExternal);
                 if (otherExternalPaymentItem != null)
                 {
                     operationService.DeleteExternalPaymentItem(otherExternalPaymentItem, orderForPaymentInternal, operationService.AuthenticateByPin("<SERVICE_USER_PIN>"));
                     orderForPaymentInternal = PluginContext.Operations.TryGetOrderById(order.Id);
+                    amount += otherExternalPaymentItem.Sum;
                 }
                 var tmpBankTerminalPaymentItem = operationService.AddExternalPaymentItem(amount, printCheque: true, null, null, operationService.TryGetPaymentTypeById(BankConnectorPlugin.GetPaymentTypeForUse().Id), orderForPaymentInternal, operationService.AuthenticateByPin("<SERVICE_USER_PIN>"));
                 // The order is reloaded after each change because earlier IOrder objects do not
@@ -176,13 +177,17 @@ namespace BankTerminalConnector
             else
             {
                 // In foreground mode only a connection ping is done, and only when the terminal
-                // can be chosen without asking the user.
+                // can be chosen without asking the user; a failed ping is logged.
                 var pos = PluginContext.Operations.NeedToSplitOrderBeforePayment(order).PointOfSale.Name;
                 Logger.Info("Замовлення на касу: " + pos);
                 if (!TerminalSelector.NeedManualTerminalSelection(TerminalSettingsHandler.TerminalBindingFlag == BindingType.ByCashRegister ? pos : paymentItem.Type.Name))
                 {
                     var terminalAndMerchant = TerminalSelector.GetTerminalAndMerchant(TerminalSettingsHandler.TerminalBindingFlag == BindingType.ByCashRegister ? pos : paymentItem.Type.Name, 1);
-                    TerminalWrapperFactory.GetTerminalHandler(terminalAndMerchant.Item1).CheckConnection();
+                    var connectionResult = TerminalWrapperFactory.GetTerminalHandler(terminalAndMerchant.Item1)?.CheckConnection();
+                    if (connectionResult?.isSuccess() != true)
+                    {
+                        Logger.Warn("Bank terminal has no answer " + connectionResult?.Error);
+                    }
                 }
             }
         }
@@ -288,7 +293,15 @@ namespace BankTerminalConnector
             IOrder order = PluginContext.Operations.GetOrderById(orderId.Value);
             // выбор и проверка конфигураций
             var terminalAndMerchant = TerminalSelector.GetTerminalAndMerchant(TerminalSettingsHandler.TerminalBindingFlag == BindingType.ByCashRegister ? pointOfSale.Name : PluginContext.Operations.GetPaymentTypeById(paymentTypeId).Name, 1, viewManager);
+            if (terminalAndMerchant.Item1 == null)
+            {
+                throw new PaymentActionFailedException("Не налаштовано банківських терміналів");
+            }
             ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(terminalAndMerchant.Item1);
+            if (terminal == null)
+            {
+                throw new PaymentActionFailedException("Не знайдено банківський термінал");
+            }
             var merchant = terminalAndMerchant.Item2;
             var result = terminal.ReturnPay(sum, merchant?.Id, previousRrnTransaction: rrn);
             if (!result.isSuccess())
@@ -315,10 +328,10 @@ namespace BankTerminalConnector
             {
                 return null;
             }
-            // The match accepts labels "КОД ТРАНЗ" or "КОД ТРАНЗ.АКЦІЇ", "RRN" or "R", each
-            // followed by exactly 12 word characters. It skips a label preceded by "EXTERNAL ".
+            // The match accepts labels "КОД ТРАНЗ" or "КОД ТРАНЗ.АКЦІЇ", "RRN" or "R", each a whole
+            // word followed by exactly 12 word characters. It skips a label preceded by "EXTERNAL ".
             // The regex has one capture group, so the last group is the code.
-            var rrnMatch = Regex.Match(inputString, @"(?<!EXTERNAL\s)(?:КОД ТРАНЗ\.?(?:АКЦІЇ)?|RRN|R):?\s?(\w{12})", RegexOptions.IgnoreCase);
+            var rrnMatch = Regex.Match(inputString, @"(?<!EXTERNAL\s)\b(?:КОД ТРАНЗ\.?(?:АКЦІЇ)?|RRN|R\b):?\s?(\w{12})", RegexOptions.IgnoreCase);
             if (!rrnMatch.Success)
             {
                 return null;

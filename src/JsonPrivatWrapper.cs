@@ -175,9 +175,9 @@ namespace BankTerminalConnector
         /// Sends one request and reads until a zero byte ends the answer. Ping and identify
         /// requests reopen the socket first and reopen it again after the answer, so they always
         /// run on a fresh connection. On a "deviceBusy" answer or a connection-error description
-        /// the same request is resent by recursion with no limit.
+        /// the same request is sent a second time; a second busy answer is an error.
         /// </summary>
-        private IOperationResult SendRequest(PrivatModel privatModel)
+        private IOperationResult SendRequest(PrivatModel privatModel, bool repeated = false)
         {
             var mustClose = false;
             if (privatModel.Method == Method.PingDevice ||
@@ -357,14 +357,18 @@ namespace BankTerminalConnector
             {
                 if (result.Params?.MsgType == "deviceBusy")
                 {
+                    if (repeated)
+                    {
+                        return new PrivatOperationResult(ResultType.ResponseError) { Error = "Термінал зайнятий" };
+                    }
                     Thread.Sleep(100);
                     Logger.Info("Device Busy Second request");
-                    return SendRequest(privatModel);
+                    return SendRequest(privatModel, true);
                 }
-                if (!string.IsNullOrEmpty(result.ErrorDescription) && result.ErrorDescription.Contains("Помилка з'єднання"))
+                if (!repeated && !string.IsNullOrEmpty(result.ErrorDescription) && result.ErrorDescription.Contains("Помилка з'єднання"))
                 {
                     Logger.Info("Connection error, second request");
-                    return SendRequest(privatModel);
+                    return SendRequest(privatModel, true);
                 }
                 Logger.Info("Success deserialize json");
                 return new PrivatOperationResult(result);
@@ -381,6 +385,7 @@ namespace BankTerminalConnector
             try
             {
                 Logger.Warn($"Open connection {ip} {port}");
+                this.client?.Close();
                 this.client = new TcpClient();
                 this.client.Connect(ipEndPoint);
 
@@ -436,7 +441,7 @@ namespace BankTerminalConnector
         {
 
             Logger.Warn($"Send icmp packet {ip} {port}");
-            var ping = new System.Net.NetworkInformation.Ping();
+            using var ping = new System.Net.NetworkInformation.Ping();
             var timeout = 1000;
 
             var result = ping.Send(ip, timeout);

@@ -5,10 +5,10 @@ namespace BankTerminalConnector
     public static class Logger
     {
         /// <summary>
-        /// The defaults call Info, which invokes infoLogProvider again, so logging before a
-        /// provider is set recurses until the stack overflows. A provider must be set first.
+        /// Until a provider is set, info goes to the trace listeners, and warnings and errors go
+        /// to Info.
         /// </summary>
-        private static Action<string> infoLogProvider { get; set; } = (text) => Info(text);
+        private static Action<string> infoLogProvider { get; set; } = (text) => System.Diagnostics.Trace.WriteLine(text);
 
         private static Action<string> errorLogProvider { get; set; } = (text) => Info(text);
 

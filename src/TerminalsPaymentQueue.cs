@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 namespace BankTerminalConnector {
   public static class TerminalsPaymentQueue {
     private static Dictionary<ITerminalWrapper, List<TerminalPaymentItem>> terminalQueueDictionary = new Dictionary<ITerminalWrapper, List<TerminalPaymentItem>>();
+    // Guards the dictionary and its lists, which the payment continuations change on pool threads.
+    private static readonly object queueLock = new object();
     public static void RegisterAfterSuccessPaymentAction(Action<Guid> action) {
       AfterSuccessPaymentAction = action;
     }
@@ -21,62 +23,67 @@ namespace BankTerminalConnector {
 
     public static void AddPaymentTask(ITerminalWrapper terminal, TerminalPaymentItem paymentItem, IOperationService operationService, IViewManager viewManager = null) {
       Logger.Info("AddPaymentTask");
+      lock (queueLock) {
+        var terminalInQueueFinded = terminalQueueDictionary.FirstOrDefault(x => x.Key == terminal);
 
-      var terminalInQueueFinded = terminalQueueDictionary.FirstOrDefault(x => x.Key == terminal);
+        if (terminalInQueueFinded.Key == default(ITerminalWrapper) && terminalInQueueFinded.Value == default(List<TerminalPaymentItem>)) {
+          terminalQueueDictionary.Add(terminal, new List<TerminalPaymentItem> { paymentItem });
 
-      if (terminalInQueueFinded.Key == default(ITerminalWrapper) && terminalInQueueFinded.Value == default(List<TerminalPaymentItem>)) {
-        terminalQueueDictionary.Add(terminal, new List<TerminalPaymentItem> { paymentItem });
-
-        paymentItem.PaymentTask.Start();
-        //после выполнения задачи
-        paymentItem.PaymentTask.ContinueWith(x => {
-          Logger.Info("AfterTerminalPaymentOperation");
-          AfterTerminalPaymentOperation(x, paymentItem);
-
-          //после выполнения удаляю задачу из очереди
-          terminalInQueueFinded = terminalQueueDictionary.FirstOrDefault(y => y.Key == terminal);
-          terminalInQueueFinded.Value.Remove(paymentItem);
-        });
-        return;
-      }
-      else {
-        //если очередь есть, запускаю следующую задачу после выполнения последней
-        var lastTask = terminalInQueueFinded.Value.LastOrDefault();
-        if (lastTask != null) {
-          lastTask.PaymentTask.ContinueWith(x => {
-            paymentItem.PaymentTask.Start();
-            paymentItem.PaymentTask.ContinueWith(y => {
-              AfterTerminalPaymentOperation(y, paymentItem);
-              //после выполнения удаляю задачу из очереди
-              terminalInQueueFinded.Value.Remove(paymentItem);
-            });
-          });
-        }
-        else {
           paymentItem.PaymentTask.Start();
           //после выполнения задачи
           paymentItem.PaymentTask.ContinueWith(x => {
+            Logger.Info("AfterTerminalPaymentOperation");
             AfterTerminalPaymentOperation(x, paymentItem);
 
             //после выполнения удаляю задачу из очереди
-            terminalInQueueFinded.Value.Remove(paymentItem);
+            lock (queueLock) {
+              terminalInQueueFinded = terminalQueueDictionary.FirstOrDefault(y => y.Key == terminal);
+              terminalInQueueFinded.Value.Remove(paymentItem);
+            }
           });
+          return;
         }
-      }
+        else {
+          //если очередь есть, запускаю следующую задачу после выполнения последней
+          var lastTask = terminalInQueueFinded.Value.LastOrDefault();
+          if (lastTask != null) {
+            lastTask.PaymentTask.ContinueWith(x => {
+              paymentItem.PaymentTask.Start();
+              paymentItem.PaymentTask.ContinueWith(y => {
+                AfterTerminalPaymentOperation(y, paymentItem);
+                //после выполнения удаляю задачу из очереди
+                lock (queueLock) terminalInQueueFinded.Value.Remove(paymentItem);
+              });
+            });
+          }
+          else {
+            paymentItem.PaymentTask.Start();
+            //после выполнения задачи
+            paymentItem.PaymentTask.ContinueWith(x => {
+              AfterTerminalPaymentOperation(x, paymentItem);
 
-      terminalInQueueFinded.Value.Add(paymentItem);
+              //после выполнения удаляю задачу из очереди
+              lock (queueLock) terminalInQueueFinded.Value.Remove(paymentItem);
+            });
+          }
+        }
+
+        terminalInQueueFinded.Value.Add(paymentItem);
+      }
     }
 
     public static bool HasQueue(ITerminalWrapper terminalWrapper) {
       List<TerminalPaymentItem> lst = null;
-      if (!terminalQueueDictionary.ContainsKey(terminalWrapper))
-        return false;
-      if (!terminalQueueDictionary.TryGetValue(terminalWrapper, out lst))
-        return false;
-      if (lst.Count == 0)
-        return false;
+      lock (queueLock) {
+        if (!terminalQueueDictionary.ContainsKey(terminalWrapper))
+          return false;
+        if (!terminalQueueDictionary.TryGetValue(terminalWrapper, out lst))
+          return false;
+        if (lst.Count == 0)
+          return false;
 
-      return true;
+        return true;
+      }
     }
 
     public static void AfterTerminalPaymentOperation(Task<IOperationResult> x, TerminalPaymentItem paymentItem) {
@@ -111,14 +118,14 @@ namespace BankTerminalConnector {
 
     public static void AddLock(Guid orderId) {
       Logger.Info($"Add lock order {orderId}");
-      lockedOrders.Add(orderId);
+      lock (lockedOrders) lockedOrders.Add(orderId);
     }
     public static void ReleaseLock(Guid orderId) {
       Logger.Info($"Release lock order {orderId}");
-      lockedOrders.Remove(orderId);
+      lock (lockedOrders) lockedOrders.Remove(orderId);
     }
     public static bool IsLock(Guid orderId) {
-      return lockedOrders.Contains(orderId);
+      lock (lockedOrders) return lockedOrders.Contains(orderId);
     }
   }
 }

@@ -225,16 +225,17 @@ namespace BankTerminalConnector
                         if (updaterDownloaded)
                         {
                             updateDownloaded = await DownloadUpdateFile(updatePartPathUri);
-                            nowDownloadedVersion = lastRequestVersion;
+                            if (updateDownloaded)
+                                nowDownloadedVersion = lastRequestVersion;
                         }
                         downloadingInProgress = false;
 
                         if (updateDownloaded)
                         {
                             await UnZipUpdateFiles();
-                            unzipSuccess = true;
 
-                            PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО");
+                            if (unzipSuccess)
+                                PluginContext.Operations.AddNotificationMessage("Оновлення пРРО завантажено, очікує перезапуску iikoFront для застосування", "пРРО");
                         }
                     }
                     else
@@ -289,6 +290,7 @@ namespace BankTerminalConnector
             {
                 throw new Exception("Version from server is null");
             }
+            pluginVersionOnServer = versionOnServer;
             return versionOnServer;
         }
 
@@ -314,6 +316,7 @@ namespace BankTerminalConnector
                     await httpResponse.Content.CopyToAsync(fileStream).ContinueWith((copyTask) =>
                     {
                         fileStream.Close();
+                        copyTask.GetAwaiter().GetResult();
                     });
                     updaterDownloaded = true;
                 }
@@ -360,6 +363,7 @@ namespace BankTerminalConnector
                     await httpResponse.Content.CopyToAsync(fileStream).ContinueWith((copyTask) =>
                     {
                         fileStream.Close();
+                        copyTask.GetAwaiter().GetResult();
                     });
                     updateDownloaded = true;
                 }

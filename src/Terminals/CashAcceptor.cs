@@ -44,10 +44,9 @@ namespace BankTerminalConnector.Terminals
         /// <param name="terminal">Настройки одного терминала</param>
         public CashAcceptor(Terminal terminal)
         {
-            // These settings are process-wide, so creating this wrapper changes HTTP behaviour for
-            // every connection in the process, not just this one.
+            // Expect100Continue is process-wide; TLS 1.3 is set on this wrapper's client only, so
+            // other connections in the process keep their protocols.
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13;
 
             // The token is sent verbatim as the Authorization header value, so any scheme prefix
             // must already be part of the stored token.
@@ -55,7 +54,7 @@ namespace BankTerminalConnector.Terminals
             this.Terminal = terminal;
             baseUriString = terminal.ConnectionString;
 
-            httpClient = new HttpClient();
+            httpClient = new HttpClient(new HttpClientHandler { SslProtocols = System.Security.Authentication.SslProtocols.Tls13 });
             httpClient.DefaultRequestHeaders.Add("Authorization", token);
             httpClient.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0");
         }

@@ -36,6 +36,11 @@ namespace TerminalServers
         private int invoice;
         private volatile bool stopped;
 
+        /// <summary>
+        /// While set, every request gets the answer of a terminal busy with another operation.
+        /// </summary>
+        public volatile bool Busy;
+
         private PrivatTerminalServer(int port, string serialNumber)
         {
             this.serialNumber = serialNumber;
@@ -143,6 +148,10 @@ namespace TerminalServers
                 requests.Add(json);
             }
             Program.Log("privat <- " + json);
+            if (Busy)
+            {
+                return "{\"method\":\"ServiceMessage\",\"step\":0,\"params\":{\"msgType\":\"deviceBusy\"},\"error\":false,\"errorDescription\":\"\"}";
+            }
             var answer = new JObject();
             var result = new JObject();
             string error;

@@ -101,7 +101,7 @@ namespace BankTerminalConnector.Tests
         [Fact]
         public void BackgroundPaymentClosesTheOrderWithTheSlip()
         {
-            using (var till = new FrontHostRun(Config(true, Terminal("Emulator", "emulator", ""))))
+            using (var till = new FrontHostRun(Config(true, Terminal("Emulator", "emulator", "Каса 1"), Terminal("Printec", "COM7", "Каса 2"))))
             {
                 till.Do("order 100");
                 string added = till.Do("add 1 Банковская карта");
@@ -142,15 +142,48 @@ namespace BankTerminalConnector.Tests
         }
 
         [Fact]
-        public void WaiterBillKeepsTheResultAndSlipAndThePaymentScreenFindsIt()
+        public void AnEarlierExternalPaymentIsChargedAgainWithTheNewOne()
         {
+            // The waiter's payment waits three seconds before the terminal is asked, so its
+            // external item is still on the open order when the cashier bills and pays by card.
             using (var till = new FrontHostRun(Config(true, Terminal("Emulator", "emulator", "Каса 1"))))
             {
                 till.Do("order 100");
                 till.Do("add 1 Банковская карта 2");
                 till.Do("waiterbill 1");
+                int from = till.WaitFor("till: external payment Банковская карта 100.00 added to order 1").Length;
+                till.Do("bill 1", "так");
+                Assert.Contains("till: external payment Банковская карта 100.00 added to order 1", till.WaitFor("till: external payment", from).Substring(from));
+                Assert.Contains("till: external payment Банковская карта 100.00 added to order 1", till.Do("add 1 Банковская карта 100"));
+            }
+        }
+
+        [Fact]
+        public void BillWithNoTerminalForTheCashRegisterIsReported()
+        {
+            using (var till = new FrontHostRun(Config(true, Terminal("Emulator", "emulator", "Каса 2"), Terminal("Printec", "COM7", "Каса 2"))))
+            {
+                till.Do("order 100");
+                till.Do("add 1 Банковская карта 2");
+                till.Do("waiterbill 1");
+                int from = till.WaitFor("NOTIFY Банківський термінал: Термінал для даної каси не знайдено").Length;
+                till.Do("bill 1", "так");
+                till.WaitFor("NOTIFY Банківський термінал: Термінал для даної каси не знайдено", from);
+            }
+        }
+
+        [Fact]
+        public void WaiterBillKeepsTheResultAndSlipAndThePaymentScreenFindsIt()
+        {
+            using (var till = new FrontHostRun(Config(true, Terminal("Emulator", "emulator", "Каса 1"))))
+            {
+                till.Do("order 100");
+                till.Do("add 1 Готівка 40");
+                till.Do("add 1 Банковская карта 2");
+                till.Do("waiterbill 1");
                 string closed = till.WaitFor("Замовлення 1 оплачене і закрите");
                 Assert.Contains("RRN: 505812012106", closed);
+                Assert.Contains("till: external payment Банковская карта 60.00 added to order 1", closed);
 
                 Assert.Contains("POPUP OK Транзакцію знайдено: ЕКВАЙЕР: Райффайзен Банк", till.Do("payscreen 1"));
                 till.Do("order 50");

@@ -1,5 +1,8 @@
 using BankTerminalConnector.Settings.Models;
 using BankTerminalConnector.Terminals;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
 using TerminalServers;
 using Xunit;
 
@@ -39,6 +42,13 @@ namespace BankTerminalConnector.Tests
                 var error = wrapper.Pay(0m, null);
                 Assert.Equal(ResultType.BankError, error.Result);
                 Assert.False(string.IsNullOrEmpty(error.Error));
+
+                server.Busy = true;
+                int asked = server.GetRequests().Length;
+                var busy = Task.Run(() => wrapper.Pay(12.5m, null));
+                Assert.True(busy.Wait(10000), "a busy terminal is asked again and again");
+                Assert.Equal((ResultType.ResponseError, "Термінал зайнятий"), (busy.Result.Result, busy.Result.Error));
+                Assert.Equal(2, server.GetRequests().Skip(asked).Count(r => r.Contains("Purchase")));
             }
         }
 
@@ -48,7 +58,9 @@ namespace BankTerminalConnector.Tests
             int port = TestContext.FreePort();
             using (CashAcceptorServer.Start(port, "Bearer s3cret"))
             {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 var acceptor = new CashAcceptor(new Terminal { ConnectionString = "http://127.0.0.1:" + port, Token = "Bearer s3cret" });
+                Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
                 Assert.True(acceptor.Pay(20m, null).isSuccess());
                 Assert.True(acceptor.ReturnPay(20m, null, null).isSuccess());
 

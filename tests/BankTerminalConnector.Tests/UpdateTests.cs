@@ -57,6 +57,21 @@ namespace BankTerminalConnector.Tests
         }
 
         [Fact]
+        public void BrokenPackageIsNotAnnouncedNorStarted()
+        {
+            File.WriteAllText(Path.Combine(serverFolder, "BankTerminalConnector_9.9.9.9.zip"), "not a zip");
+            int port = TestContext.FreePort();
+            using (UpdateServer.Start(port, serverFolder))
+            using (var till = new FrontHostRun(null, $"http://127.0.0.1:{port}/Update/"))
+            {
+                till.WaitFor("Unzip exception");
+                till.Quit();
+                Assert.DoesNotContain("Оновлення пРРО завантажено", till.Output);
+                Assert.Contains("Start update process not possible", till.Output);
+            }
+        }
+
+        [Fact]
         public void VersionNotNewerIsNotDownloaded()
         {
             using (var till = StartWithPackage("1.0.0.0", out var server))

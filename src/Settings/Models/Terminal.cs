@@ -74,13 +74,15 @@ namespace BankTerminalConnector.Settings.Models
 
         protected void OnPropertyChanged([CallerMemberName] string name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
-        public virtual bool Equals(object obj)
+        public override bool Equals(object obj)
         {
-            var terminal = (Terminal) obj;
+            var terminal = obj as Terminal;
             // Terminals match on connection string, connection type and binding ID only. Name,
             // protocol, merchants and token are ignored.
-            return ConnectionString == terminal.ConnectionString && ConnectionType == terminal.ConnectionType && ConnectionType == terminal.ConnectionType && BindingSign == terminal.BindingSign;
+            return terminal != null && ConnectionString == terminal.ConnectionString && ConnectionType == terminal.ConnectionType && ConnectionType == terminal.ConnectionType && BindingSign == terminal.BindingSign;
         }
+
+        public override int GetHashCode() => (ConnectionString, ConnectionType, BindingSign).GetHashCode();
 
         public override string ToString()
         {

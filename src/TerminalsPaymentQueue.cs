@@ -89,18 +89,20 @@ namespace BankTerminalConnector {
     public static void AfterTerminalPaymentOperation(Task<IOperationResult> x, TerminalPaymentItem paymentItem) {
       Logger.Info("Task done, start order update");
       OrderLockBeforeCloseProvider.ReleaseLock(paymentItem.OrderId);
+      // A payment that threw on the terminal is settled as a failed one.
+      IOperationResult result = x.IsFaulted ? new PrivatOperationResult(ResultType.ResponseError) { Error = x.Exception.GetBaseException().Message } : x.Result;
       var tEntity = BankConnectorPlugin.paymentOrderResultsProvider.TryGetTerminalEntity(paymentItem.OrderId, paymentItem.PaymentId);
       if (tEntity != null) {
         BankConnectorPlugin.paymentOrderResultsProvider.EditPaymentEntity(Guid.Parse(tEntity.Id), tr => {
-				  tr.resultType = x.Result.isSuccess()
+				  tr.resultType = result.isSuccess()
                           ? PaymentOnTerminalStatus.Success
                           : PaymentOnTerminalStatus.Failed;
 
-          tr.PrintData = x.Result.Text;
+          tr.PrintData = result.Text;
         });
       }
 
-      if (x.Result.isSuccess()) {
+      if (result.isSuccess()) {
         Logger.Info("Terminal payment success");
         AfterSuccessPaymentAction(paymentItem.OrderId);
       }
@@ -109,7 +111,7 @@ namespace BankTerminalConnector {
         AfterFailedPaymentAction(paymentItem.OrderId);
       }
 
-      BankConnectorPlugin.SetReceipt(paymentItem.OrderId, BankConnectorPlugin.GetXElementAfterCheque(x.Result.Text));
+      BankConnectorPlugin.SetReceipt(paymentItem.OrderId, BankConnectorPlugin.GetXElementAfterCheque(result.Text));
     }
   }
 

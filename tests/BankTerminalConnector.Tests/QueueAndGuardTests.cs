@@ -19,7 +19,8 @@ namespace BankTerminalConnector.Tests
         }
 
         /// <summary>
-        /// Approves 100 and declines anything else; each payment waits until the test lets it go.
+        /// Approves 100, throws as a dropped connection does for 1 and declines anything else; each
+        /// payment waits until the test lets it go.
         /// </summary>
         private sealed class GatedTerminal : ITerminalWrapper
         {
@@ -35,6 +36,10 @@ namespace BankTerminalConnector.Tests
                     Started.Add(sum);
                 }
                 Gate.Wait();
+                if (sum == 1)
+                {
+                    throw new System.Net.Sockets.SocketException(10060);
+                }
                 return new PrivatOperationResult(sum == 100 ? ResultType.Success : ResultType.BankError) { Text = "RRN: " + sum.ToString("000000000000") };
             }
 
@@ -74,6 +79,24 @@ namespace BankTerminalConnector.Tests
             var record = BankConnectorPlugin.paymentOrderResultsProvider.TryGetTerminalEntity(second, payment);
             Assert.Equal((PaymentOnTerminalStatus.Failed, "RRN: 000000000005"), (record.resultType, record.PrintData));
             Assert.False(OrderLockBeforeCloseProvider.IsLock(second));
+        }
+
+        [Fact]
+        public void APaymentThatThrowsIsSettledAsFailed()
+        {
+            var failed = new List<Guid>();
+            TerminalsPaymentQueue.RegisterAfterFailedPaymentAction(id => { lock (failed) failed.Add(id); });
+            var terminal = new GatedTerminal();
+            Guid order = Guid.NewGuid();
+            TerminalsPaymentQueue.AddPaymentTask(terminal, new TerminalPaymentItem(1m, terminal, order, null), null);
+            terminal.Gate.Release();
+            for (int i = 0; i < 100 && TerminalsPaymentQueue.HasQueue(terminal); i++)
+            {
+                Thread.Sleep(50);
+            }
+
+            Assert.False(TerminalsPaymentQueue.HasQueue(terminal));
+            Assert.Equal(new[] { order }, failed);
         }
 
         [Fact]

@@ -497,7 +497,7 @@ namespace BankTerminalConnector
                         Logger.Info("Payment from Waiter on bill in seperate thread");
                         IOrder localWorkingOrder1 = PluginContext.Operations.TryGetOrderById(x.order.Id);
                         // An existing payment whose type can be processed externally is removed
-                        // before splitting, so the part sums are charged in full below.
+                        // before splitting, so it is charged with the rest of each part below.
                         IPaymentItem oldExternalPayment1 = localWorkingOrder1.Payments.FirstOrDefault(paym => paym.Type.CanBeExternalProcessed);
                         if (oldExternalPayment1 != null)
                         {

@@ -86,7 +86,7 @@ namespace BankTerminalConnector
                         }, null).Item2);
 
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Банк Термінал - Перевірка зв'язку з терміналом",
-                    (Action<ValueTuple<IViewManager, IReceiptPrinter>>)delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
+                    delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
                         IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
                         // With no terminal configured the user is told so; with more than one
@@ -132,7 +132,7 @@ namespace BankTerminalConnector
                         }
                     }));
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Банк термінал - друк X-звіту",
-                    (Action<ValueTuple<IViewManager, IReceiptPrinter>>)delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
+                    delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
                         IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
                         if (payments.Count == 0)
@@ -169,7 +169,7 @@ namespace BankTerminalConnector
 
                 subscriptions.Add(
                 PluginContext.Operations.AddButtonToPluginsMenu("Банк Термінал - Наступна відміна чеку без запиту на банк термінал",
-                    (Action<ValueTuple<IViewManager, IReceiptPrinter>>)delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
+                    delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
                         // Only sets the flag; whatever reads it decides how the next refund is
                         // handled.
@@ -300,7 +300,7 @@ namespace BankTerminalConnector
 
         public static Func<IPaymentItem, bool> IsRequiredPaymentItemFunc()
         {
-            return (Func<IPaymentItem, bool>)(x => IsRequiredPaymentItemInOrderAction(x));
+            return x => IsRequiredPaymentItemInOrderAction(x);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace BankTerminalConnector
                                     splitedOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.AuthenticateByPin(pin), x.order);
                                     if (splitedOrders.Count() > 1)
                                     {
-                                        PluginContext.Operations.AddNotificationMessage((string)"Замовлення розділено", (string)"Банківський термінал");
+                                        PluginContext.Operations.AddNotificationMessage("Замовлення розділено", notificationSender);
                                     }
                                     // Any successful split ends the retries, whether it returned
                                     // one order or several; more than one means the order was
@@ -412,7 +412,7 @@ namespace BankTerminalConnector
                                     if (count == 0)
                                     {
                                         Logger.Info("Can`t split order");
-                                        PluginContext.Operations.AddNotificationMessage((string)"Замовлення не можливо оплатити, оскільки воно зараз редагується", (string)"Банківський термінал");
+                                        PluginContext.Operations.AddNotificationMessage("Замовлення не можливо оплатити, оскільки воно зараз редагується", notificationSender);
                                         return;
                                     }
                                 }
@@ -431,7 +431,7 @@ namespace BankTerminalConnector
                                 if (terminalToUse == null)
                                 {
                                     Logger.Warn("No found bank terminal");
-                                    PluginContext.Operations.AddNotificationMessage((string)"Не налаштовано банківських терміналів", (string)notificationSender);
+                                    PluginContext.Operations.AddNotificationMessage("Не налаштовано банківських терміналів", notificationSender);
                                     return;
                                 }
 
@@ -439,7 +439,7 @@ namespace BankTerminalConnector
                                 if (terminalWrapper == null)
                                 {
                                     Logger.Warn("No found ready bank terminal");
-                                    PluginContext.Operations.AddNotificationMessage((string)"Не знайдено банківський термінал", (string)notificationSender);
+                                    PluginContext.Operations.AddNotificationMessage("Не знайдено банківський термінал", notificationSender);
                                     return;
                                 }
                                 // A terminal that already has a queue is taken as reachable and
@@ -448,7 +448,7 @@ namespace BankTerminalConnector
                                 if (!TerminalsPaymentQueue.HasQueue(terminalWrapper) && !terminalWrapper.CheckConnection().isSuccess())
                                 {
                                     Logger.Warn("Bank terminal has no answer");
-                                    PluginContext.Operations.AddNotificationMessage((string)"Банківський термінал недоступний", (string)notificationSender);
+                                    PluginContext.Operations.AddNotificationMessage("Банківський термінал недоступний", notificationSender);
                                     return;
                                 }
 
@@ -524,20 +524,20 @@ namespace BankTerminalConnector
                             if (terminalToUse == null)
                             {
                                 Logger.Warn("No found bank terminal");
-                                PluginContext.Operations.AddNotificationMessage((string)"Не налаштовано банківських терміналів", (string)notificationSender);
+                                PluginContext.Operations.AddNotificationMessage("Не налаштовано банківських терміналів", notificationSender);
                                 return;
                             }
                             ITerminalWrapper terminalWrapper = TerminalWrapperFactory.GetTerminalHandler(terminalToUse);
                             if (terminalWrapper == null)
                             {
                                 Logger.Warn("No found ready bank terminal");
-                                PluginContext.Operations.AddNotificationMessage((string)"Не знайдено банківський термінал", (string)notificationSender);
+                                PluginContext.Operations.AddNotificationMessage("Не знайдено банківський термінал", notificationSender);
                                 return;
                             }
                             if (!TerminalsPaymentQueue.HasQueue(terminalWrapper) && !terminalWrapper.CheckConnection().isSuccess())
                             {
                                 Logger.Warn("Bank terminal has no answer");
-                                PluginContext.Operations.AddNotificationMessage((string)"Банківський термінал недоступний", (string)notificationSender);
+                                PluginContext.Operations.AddNotificationMessage("Банківський термінал недоступний", notificationSender);
                                 return;
                             }
                             Logger.Info($"Try add payment with sum {ResultSum} to order {localWorkingOrder.Id}");

@@ -280,7 +280,7 @@ namespace BankTerminalConnector
             {
                 // The RRN is taken from custom data first. If that is missing, or reading it
                 // throws, it is parsed from the rollback text instead.
-                rrn = ((ITransactionDataCollectable)context.GetCustomData<TransactionData>()).RRN;
+                rrn = context.GetCustomData<TransactionData>().RRN;
                 if (rrn == null)
                 {
                     rrn = GetRRN(context.GetRollbackData());

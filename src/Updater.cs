@@ -64,7 +64,7 @@ namespace BankTerminalConnector
 
         public Updater()
         {
-            if (Version.TryParse(@PluginContext.Integration.GetApplicationVersion(), out iikoVersion))
+            if (Version.TryParse(PluginContext.Integration.GetApplicationVersion(), out iikoVersion))
             {
                 PluginContext.Log.Info("Success parse iikoFront version");
                 checkUpdatePossible = true;

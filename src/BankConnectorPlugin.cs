@@ -327,7 +327,6 @@ namespace BankTerminalConnector
         /// </summary>
         public static void OnBeforeDoCheque((IOrder order, IOperationService operationService, IViewManager viewManager) x)
         {
-            decimal costWOExternal = x.order.ResultSum - x.order.Payments.Select(p => p.Sum).Sum();
             Resto.Front.Api.PluginContext.Log.Info("BeforeDoCheque");
             // The lock check comes first so an order with a payment still in progress cannot close
             // even if none has failed yet.
@@ -382,7 +381,7 @@ namespace BankTerminalConnector
                 {
                     // Resolved before the task starts, so a missing payment type throws on the
                     // cashier's screen instead of inside the task.
-                    IPaymentType paymentType = GetPaymentTypeForUse();
+                    GetPaymentTypeForUse();
                     if (BackgroundPayments)
                     {
                         Task.Run(() =>

@@ -91,7 +91,7 @@ namespace BankTerminalConnector
                     this.SerialNumber = ((PrivatOperationResult)infoResult).AnswerModel.Params.Version;
                     if (infoResult.isSuccess())
                     {
-                        var merchants = GetMerchants();
+                        GetMerchants();
                         this.Restrict = new FiscalPlugin.Restrict(this.SerialNumber, DatabaseContext.PathToDb);
                         this.licenseCheckTask = this.Restrict.Start(BankConnectorPlugin.SetState);
                     }
@@ -118,57 +118,49 @@ namespace BankTerminalConnector
             }
 
             var identifyModel = PrivatModel.GetIdentityModel();
-            var identifyResult = SendRequest(identifyModel);
-            return identifyResult;
+            return SendRequest(identifyModel);
         }
 
         public IOperationResult GetMerchants()
         {
             var model = new PrivatModel(Method.ServiceMessage, new Params { MsgType = "getMerchantList" });
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult GetTerminalInfo()
         {
             var model = new PrivatModel(Method.GetTerminalInfo);
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult GetBalance(string merchantId = null)
         {
             var model = PrivatModel.GetBalanceModel(merchantId);
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult Pay(decimal sum, string merchantId)
         {
             var model = PrivatModel.GetPayModel(sum, merchantId);
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult PrintXReport(string merchantId = null)
         {
             var model = new PrivatModel { Method = Method.Audit };
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult PrintZReport(string merchantId = null)
         {
             var model = new PrivatModel { Method = Method.Verify };
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         public IOperationResult ReturnPay(decimal sum, string merchantId, string previousRrnTransaction)
         {
             var model = PrivatModel.GetRefundModel(sum, previousRrnTransaction, merchantId);
-            var answer = SendRequest(model);
-            return answer;
+            return SendRequest(model);
         }
 
         /// <summary>
@@ -328,7 +320,7 @@ namespace BankTerminalConnector
                 Logger.Info($"Read count = {convert}");
                 var readData2 = new byte[convert];
                 Buffer.BlockCopy(readBytes, 0, readData2, 0, convert);
-                Logger.LogBytes(readData2.ToArray(), "Read data: ");
+                Logger.LogBytes(readData2, "Read data: ");
                 var jsonResult = System.Text.Encoding.UTF8.GetString(readData2);
                 Logger.Info("Read json: " + jsonResult);
                 if (readBytes[convert - 1] == 00)

@@ -38,9 +38,7 @@ namespace BankTerminalConnector
 
         public static ITerminalWrapper GetTerminalHandler(BankTerminalConnector.Settings.Models.Terminal terminal)
         {
-            var provider = terminalProvidersList.FirstOrDefault(term => term.Terminal == terminal);
-
-            return provider;
+            return terminalProvidersList.FirstOrDefault(term => term.Terminal == terminal);
         }
 
     }

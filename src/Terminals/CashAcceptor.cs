@@ -66,7 +66,7 @@ namespace BankTerminalConnector.Terminals
         public IOperationResult CheckConnection()
         {
             // не будем делать запрос к сервису, просто ничего не делаем
-            return new CashAcceptorOperationResult() { };
+            return new CashAcceptorOperationResult();
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace BankTerminalConnector.Terminals
         public IOperationResult PrintXReport(string merchantId = null)
         {
             // не будем делать запрос к сервису, просто ничего не делаем
-            return new CashAcceptorOperationResult() { };
+            return new CashAcceptorOperationResult();
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace BankTerminalConnector.Terminals
         public IOperationResult PrintZReport(string merchantId = null)
         {
             // не будем делать запрос к сервису, просто ничего не делаем
-            return new CashAcceptorOperationResult() { };
+            return new CashAcceptorOperationResult();
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace BankTerminalConnector.Terminals
         public IOperationResult GetBalance(string merchantId = null)
         {
             // Like the other stubs, Result is left at NoConnection.
-            return new CashAcceptorOperationResult() { };
+            return new CashAcceptorOperationResult();
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace BankTerminalConnector.Terminals
         public bool isSuccess()
         {
             // Only Success counts as success; every other ResultType is a failure.
-            return Result == ResultType.Success ? true : false;
+            return Result == ResultType.Success;
         }
     }
 }

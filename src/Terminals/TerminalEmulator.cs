@@ -132,7 +132,7 @@ namespace BankTerminalConnector.Terminals
                 return new PrintecOperationResult(ResultType.Success) { Text = CreateAfterChequeString() };
             }
 
-            return new PrintecOperationResult(ResultType.ResponseError) { Result = ResultType.ResponseError, Error = "Немає зв'язку, Емуляція обриву" };
+            return new PrintecOperationResult(ResultType.ResponseError) { Error = "Немає зв'язку, Емуляція обриву" };
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace BankTerminalConnector.Settings.Models
             var terminal = obj as Terminal;
             // Terminals match on connection string, connection type and binding ID only. Name,
             // protocol, merchants and token are ignored.
-            return terminal != null && ConnectionString == terminal.ConnectionString && ConnectionType == terminal.ConnectionType && ConnectionType == terminal.ConnectionType && BindingSign == terminal.BindingSign;
+            return terminal != null && ConnectionString == terminal.ConnectionString && ConnectionType == terminal.ConnectionType && BindingSign == terminal.BindingSign;
         }
 
         public override int GetHashCode() => (ConnectionString, ConnectionType, BindingSign).GetHashCode();

@@ -39,7 +39,7 @@ namespace BankTerminalConnector
                 // The payment system is registered before the settings and database are set up,
                 // and its subscription is kept so Dispose removes it.
                 subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(new BankPaymentProcessor()));
-                subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(new ITestPaymentPocessor()));
+                subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(new TestPaymentProcessor()));
                 subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
 
                 TerminalSettingsHandler.InitSettings(pathToCashserverConfigFolder);
@@ -88,27 +88,27 @@ namespace BankTerminalConnector
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Банк Термінал - Перевірка зв'язку з терміналом",
                     delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
-                        IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
+                        IList<Terminal> terminals = TerminalSettingsHandler.GetSettings().Terminals;
                         // With no terminal configured the user is told so; with more than one
                         // terminal the user picks one, and cancelling returns -1.
-                        if (payments.Count == 0)
+                        if (terminals.Count == 0)
                         {
                             x.Item1.ShowErrorPopup("Не налаштовано банківських терміналів");
                             return;
                         }
-                        Terminal theOnlyPayment = payments[0];
-                        if (payments.Count != 1)
+                        Terminal selectedTerminal = terminals[0];
+                        if (terminals.Count != 1)
                         {
-                            IEnumerable<String> paymentsNames = payments.Select(term => term.ConnectionString);
-                            int i = x.Item1.ShowChooserPopup("Виберіть термінал", paymentsNames.ToList());
+                            IEnumerable<String> terminalNames = terminals.Select(term => term.ConnectionString);
+                            int i = x.Item1.ShowChooserPopup("Виберіть термінал", terminalNames.ToList());
                             if (i == -1)
                                 return;
 
-                            theOnlyPayment = payments[i];
+                            selectedTerminal = terminals[i];
                         }
 
-                        ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(theOnlyPayment);
-                        Logger.Info("Check connection " + theOnlyPayment.ConnectionString);
+                        ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(selectedTerminal);
+                        Logger.Info("Check connection " + selectedTerminal.ConnectionString);
                         // A terminal with queued payments is busy, so the check is refused instead
                         // of sending a second request to it.
                         if (TerminalsPaymentQueue.HasQueue(terminal))
@@ -122,47 +122,47 @@ namespace BankTerminalConnector
                         var connectionResult = terminal.CheckConnection();
                         if (connectionResult.isSuccess())
                         {
-                            Logger.Info("Success connection " + theOnlyPayment.ConnectionString);
+                            Logger.Info("Success connection " + selectedTerminal.ConnectionString);
                             x.Item1.ShowOkPopup("Успіх", "Зв'язок з терміналом присутній");
                         }
                         else
                         {
-                            Logger.Info("Error connection " + theOnlyPayment.ConnectionString + ": " + connectionResult.Error);
+                            Logger.Info("Error connection " + selectedTerminal.ConnectionString + ": " + connectionResult.Error);
                             x.Item1.ShowErrorPopup("Зв'язок з терміналом відсутній");
                         }
                     }));
                 subscriptions.Add(PluginContext.Operations.AddButtonToPluginsMenu("Банк термінал - друк X-звіту",
                     delegate (ValueTuple<IViewManager, IReceiptPrinter> x)
                     {
-                        IList<Terminal> payments = TerminalSettingsHandler.GetSettings().Terminals;
-                        if (payments.Count == 0)
+                        IList<Terminal> terminals = TerminalSettingsHandler.GetSettings().Terminals;
+                        if (terminals.Count == 0)
                         {
                             x.Item1.ShowErrorPopup("Не налаштовано банківських терміналів");
                             return;
                         }
-                        Terminal theOnlyPayment = payments[0];
-                        if (payments.Count != 1)
+                        Terminal selectedTerminal = terminals[0];
+                        if (terminals.Count != 1)
                         {
-                            IEnumerable<String> paymentsNames = payments.Select(term => term.ConnectionString);
-                            int i = x.Item1.ShowChooserPopup("Виберіть термінал", paymentsNames.ToList());
+                            IEnumerable<String> terminalNames = terminals.Select(term => term.ConnectionString);
+                            int i = x.Item1.ShowChooserPopup("Виберіть термінал", terminalNames.ToList());
                             if (i == -1)
                                 return;
 
-                            theOnlyPayment = payments[i];
+                            selectedTerminal = terminals[i];
                         }
 
-                        ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(theOnlyPayment);
-                        Logger.Info("Print x-report " + theOnlyPayment.ConnectionString);
+                        ITerminalWrapper terminal = TerminalWrapperFactory.GetTerminalHandler(selectedTerminal);
+                        Logger.Info("Print x-report " + selectedTerminal.ConnectionString);
                         terminal.CheckRestrictions();
                         var connectionResult = terminal.PrintXReport(null);
                         if (connectionResult.isSuccess())
                         {
-                            Logger.Info("Success connection " + theOnlyPayment.ConnectionString);
+                            Logger.Info("Success connection " + selectedTerminal.ConnectionString);
                             x.Item1.ShowOkPopup("Успіх", "Зв'язок з терміналом присутній");
                         }
                         else
                         {
-                            Logger.Info("Error connection " + theOnlyPayment.ConnectionString + ": " + connectionResult.Error);
+                            Logger.Info("Error connection " + selectedTerminal.ConnectionString + ": " + connectionResult.Error);
                             x.Item1.ShowErrorPopup("Зв'язок з терміналом відсутній");
                         }
                     }));
@@ -316,7 +316,7 @@ namespace BankTerminalConnector
             }
             return false;
         }
-        public static ICredentials GerFrontCredentials()
+        public static ICredentials GetFrontCredentials()
         {
             return PluginContext.Operations.AuthenticateByPin(BankConnectorPlugin.pin);
         }
@@ -355,9 +355,9 @@ namespace BankTerminalConnector
         {
             if (x.viewManager.ShowYesNoPopup("Еквайринг", "Бажаєте закрити касову зміну на банківському терміналі? Відбудеться друк Z-звіту в автоматичному режимі."))
             {
-                foreach (Terminal connectionString in TerminalSettingsHandler.GetSettings().Terminals)
+                foreach (Terminal terminal in TerminalSettingsHandler.GetSettings().Terminals)
                 {
-                    ITerminalWrapper terminalWrapper = TerminalWrapperFactory.GetTerminalHandler(connectionString);
+                    ITerminalWrapper terminalWrapper = TerminalWrapperFactory.GetTerminalHandler(terminal);
                     if (terminalWrapper.PrintZReport(null).Result != ResultType.Success)
                     {
                         x.viewManager.ShowErrorPopup("Звіт на банківському терміналі не роздрукований, зробіть вручну");
@@ -490,33 +490,33 @@ namespace BankTerminalConnector
                 Task.Run(() =>
                 {
                     string waiterPaymentName = TerminalSettingsHandler.GetSettings().PaymentNameInWaiter;
-                    var p = x.order.Payments.FirstOrDefault(pp => pp.Type.Name == waiterPaymentName);
-                    if (p != null)
+                    var waiterPayment = x.order.Payments.FirstOrDefault(p => p.Type.Name == waiterPaymentName);
+                    if (waiterPayment != null)
                     {
                         Logger.Info("Payment from Waiter on bill in seperate thread");
-                        IOrder localWorkingOrder1 = PluginContext.Operations.TryGetOrderById(x.order.Id);
+                        IOrder waiterOrder = PluginContext.Operations.TryGetOrderById(x.order.Id);
                         // An existing payment whose type can be processed externally is removed
                         // before splitting, so it is charged with the rest of each part below.
-                        IPaymentItem oldExternalPayment1 = localWorkingOrder1.Payments.FirstOrDefault(paym => paym.Type.CanBeExternalProcessed);
-                        if (oldExternalPayment1 != null)
+                        IPaymentItem oldExternalPayment = waiterOrder.Payments.FirstOrDefault(paym => paym.Type.CanBeExternalProcessed);
+                        if (oldExternalPayment != null)
                         {
-                            localWorkingOrder1 = PluginContext.Operations.TryGetOrderById(x.order.Id);
-                            PluginContext.Operations.DeletePaymentItem(oldExternalPayment1, PluginContext.Operations.TryGetOrderById(x.order.Id), PluginContext.Operations.AuthenticateByPin(pin));
+                            waiterOrder = PluginContext.Operations.TryGetOrderById(x.order.Id);
+                            PluginContext.Operations.DeletePaymentItem(oldExternalPayment, PluginContext.Operations.TryGetOrderById(x.order.Id), PluginContext.Operations.AuthenticateByPin(pin));
                         }
-                        localWorkingOrder1 = PluginContext.Operations.TryGetOrderById(x.order.Id);
-                        var splitedOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.AuthenticateByPin(pin), localWorkingOrder1);
+                        waiterOrder = PluginContext.Operations.TryGetOrderById(x.order.Id);
+                        var splitedOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.AuthenticateByPin(pin), waiterOrder);
                         Logger.Info($"Splitted orders count {splitedOrders.Count}");
                         // An empty split result is treated as a single order, so the whole order
                         // is still sent to a terminal.
                         if (splitedOrders.Count == 0)
                         {
-                            splitedOrders = new List<IOrder>() { localWorkingOrder1 };
+                            splitedOrders = new List<IOrder>() { waiterOrder };
                         }
                         foreach (var splitedOrder in splitedOrders)
                         {
                             // What is still unpaid on this part is charged; the earlier external
                             // payment was already deleted, so it is not subtracted.
-                            decimal ResultSum = splitedOrder.ResultSum - splitedOrder.Payments.Select(p => p.Sum).Sum();
+                            decimal paymentSum = splitedOrder.ResultSum - splitedOrder.Payments.Select(p => p.Sum).Sum();
                             IOrder localWorkingOrder = PluginContext.Operations.TryGetOrderById(splitedOrder.Id);
                             var res = TerminalSelector.GetTerminalAndMerchant(PluginContext.Operations.NeedToSplitOrderBeforePayment(splitedOrder).PointOfSale.Name, 1);
                             Terminal terminalToUse = res.terminal;
@@ -539,17 +539,17 @@ namespace BankTerminalConnector
                                 PluginContext.Operations.AddNotificationMessage("Банківський термінал недоступний", notificationSender);
                                 return;
                             }
-                            Logger.Info($"Try add payment with sum {ResultSum} to order {localWorkingOrder.Id}");
-                            IPaymentItem addedPayment = PluginContext.Operations.AddExternalPaymentItem(ResultSum, true, additionalData: null,
+                            Logger.Info($"Try add payment with sum {paymentSum} to order {localWorkingOrder.Id}");
+                            IPaymentItem addedPayment = PluginContext.Operations.AddExternalPaymentItem(paymentSum, true, additionalData: null,
                                 null, GetPaymentTypeForUse(), localWorkingOrder, PluginContext.Operations.AuthenticateByPin(pin));
 
                             localWorkingOrder = PluginContext.Operations.TryGetOrderById(splitedOrder.Id);
                             paymentOrderResultsProvider.CreatePaymentEntity(
-                                new TerminalPaymentEntity(splitedOrder.Id, addedPayment.Id, ResultSum)
+                                new TerminalPaymentEntity(splitedOrder.Id, addedPayment.Id, paymentSum)
                                 { resultType = PaymentOnTerminalStatus.InProcess, paymentId = addedPayment.Id.ToString() });
                             // This item is created with an extra value of 3000 that the background
                             // branch does not pass.
-                            var paymentItem = new TerminalPaymentItem(ResultSum, terminalWrapper, splitedOrder.Id, res.merchant?.Id, 3000)
+                            var paymentItem = new TerminalPaymentItem(paymentSum, terminalWrapper, splitedOrder.Id, res.merchant?.Id, 3000)
                             {
                                 PaymentId = addedPayment.Id
                             };

@@ -72,7 +72,7 @@ namespace BankTerminalConnector
                     {
                         // The order is fetched again here so the deletion acts on its current
                         // state, not the copy loaded above.
-                        PluginContext.Operations.DeleteExternalPaymentItem(paymentItem, PluginContext.Operations.GetOrderById(orderId), BankConnectorPlugin.GerFrontCredentials());
+                        PluginContext.Operations.DeleteExternalPaymentItem(paymentItem, PluginContext.Operations.GetOrderById(orderId), BankConnectorPlugin.GetFrontCredentials());
                     }
                     PluginContext.Operations.AddWarningMessage($"Замовлення {order.Number} не було оплачене на терміналі, платіж видалено", "Банківський термінал", null);
                 }
@@ -171,8 +171,8 @@ namespace BankTerminalConnector
                 // queue's result can be matched to it later.
                 var paymentEntity = new TerminalPaymentEntity(order.Id, paymentItem.Id, amount) {resultType = PaymentOnTerminalStatus.InProcess, paymentId = tmpBankTerminalPaymentItem.Id.ToString()};
                 resultsProvider.CreatePaymentEntity(paymentEntity);
-                var orderRequestAmount = new TerminalPaymentItem(amount, terminal, order.Id, terminalAndMerchant.Item2?.Id) { PaymentId = tmpBankTerminalPaymentItem.Id };
-                TerminalsPaymentQueue.AddPaymentTask(terminal, orderRequestAmount, operationService, viewManager);
+                var terminalPaymentItem = new TerminalPaymentItem(amount, terminal, order.Id, terminalAndMerchant.Item2?.Id) { PaymentId = tmpBankTerminalPaymentItem.Id };
+                TerminalsPaymentQueue.AddPaymentTask(terminal, terminalPaymentItem, operationService, viewManager);
             }
             else
             {

@@ -291,12 +291,12 @@ namespace BankTerminalConnector
                 var readBytes = new byte[600];
 
                 Logger.Info($"GetStream");
-                int convert = 0;
+                int readCount = 0;
                 try
                 {
                     sendStream = client.GetStream();
                     Logger.Info($"Try read");
-                    convert = sendStream.Read(readBytes, 0, readBytes.Length);
+                    readCount = sendStream.Read(readBytes, 0, readBytes.Length);
                 }
                 catch (Exception ex)
                 {
@@ -304,9 +304,9 @@ namespace BankTerminalConnector
                     Logger.Info(ex.StackTrace);
                 }
 
-                // A read of zero bytes, or an exception (which leaves convert at 0), is reported
+                // A read of zero bytes, or an exception (which leaves readCount at 0), is reported
                 // as a timeout.
-                if (convert == 0)
+                if (readCount == 0)
                 {
                     return new PrivatOperationResult(ResultType.Timeout)
                     {
@@ -317,13 +317,13 @@ namespace BankTerminalConnector
                 // is zeros, which the filter below removes before decoding.
                 readData.AddRange(readBytes);
 
-                Logger.Info($"Read count = {convert}");
-                var readData2 = new byte[convert];
-                Buffer.BlockCopy(readBytes, 0, readData2, 0, convert);
-                Logger.LogBytes(readData2, "Read data: ");
-                var jsonResult = System.Text.Encoding.UTF8.GetString(readData2);
+                Logger.Info($"Read count = {readCount}");
+                var readChunk = new byte[readCount];
+                Buffer.BlockCopy(readBytes, 0, readChunk, 0, readCount);
+                Logger.LogBytes(readChunk, "Read data: ");
+                var jsonResult = System.Text.Encoding.UTF8.GetString(readChunk);
                 Logger.Info("Read json: " + jsonResult);
-                if (readBytes[convert - 1] == 00)
+                if (readBytes[readCount - 1] == 0)
                 {
                     break;
                 }
@@ -334,8 +334,8 @@ namespace BankTerminalConnector
 
             // Every zero byte is dropped, both the delimiters and the buffer padding, before the
             // JSON is parsed.
-            var tmp = System.Text.Encoding.UTF8.GetString(readData.Where(x => x != 0).ToArray());
-            var deserialized = PrivatModel.TryDeserializeJson(tmp, out result);
+            var answerJson = System.Text.Encoding.UTF8.GetString(readData.Where(x => x != 0).ToArray());
+            var deserialized = PrivatModel.TryDeserializeJson(answerJson, out result);
 
             // Ping and identify reopen the connection so the next request starts on a clean
             // socket.
@@ -367,7 +367,7 @@ namespace BankTerminalConnector
             }
             else
             {
-                Logger.Info("Can`t: deserialize json " + tmp);
+                Logger.Info("Can`t: deserialize json " + answerJson);
                 return new PrivatOperationResult(ResultType.ResponseError);
             }
         }

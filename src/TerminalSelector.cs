@@ -53,19 +53,19 @@ namespace BankTerminalConnector
                 return (term, term.Merchants.FirstOrDefault(m => m.BindingSign == bindingSign));
             }
 
-            var filteredTerm1Bind = terminalsSettings.Terminals.FirstOrDefault(term => term.BindingSign == bindingSign);
-            if (filteredTerm1Bind != null)
+            var boundTerminal = terminalsSettings.Terminals.FirstOrDefault(term => term.BindingSign == bindingSign);
+            if (boundTerminal != null)
             {
                 Logger.Info("Select binded terminal, without merchant");
-                return (filteredTerm1Bind, null);
+                return (boundTerminal, null);
             }
 
-            var filteredTerm2Bind = terminalsSettings.Terminals.FirstOrDefault(term => !(term.Merchants?.Count() == 0) &&
+            var terminalWithBoundMerchant = terminalsSettings.Terminals.FirstOrDefault(term => !(term.Merchants?.Count() == 0) &&
                                                             term.Merchants?.FirstOrDefault(merch => merch.BindingSign == bindingSign) != null);
-            if (filteredTerm2Bind != null)
+            if (terminalWithBoundMerchant != null)
             {
                 Logger.Info("Select terminal, with binded merchant");
-                return (filteredTerm2Bind, filteredTerm2Bind.Merchants.FirstOrDefault(merch => merch.BindingSign == bindingSign));
+                return (terminalWithBoundMerchant, terminalWithBoundMerchant.Merchants.FirstOrDefault(merch => merch.BindingSign == bindingSign));
             }
 
             throw new OperationCanceledException("Термінал для " + (terminalsSettings.BindingType == Settings.BindingType.ByPayment ? "даного типу оплати" : "даної каси") + " не знайдено");

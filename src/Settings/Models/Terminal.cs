@@ -68,7 +68,7 @@ namespace BankTerminalConnector.Settings.Models
         /// True when Merchants is null, empty or holds exactly one merchant.
         /// </summary>
         [JsonIgnore]
-        public bool BindingByRerchant => Merchants == null || Merchants.Count <= 1;
+        public bool BindingByMerchant => Merchants == null || Merchants.Count <= 1;
 
         public event PropertyChangedEventHandler PropertyChanged;
 

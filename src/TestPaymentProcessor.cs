@@ -12,7 +12,7 @@ namespace BankTerminalConnector
     /// Payment processor with no behaviour. Every operation completes at once without contacting
     /// any device, so payments of this type always succeed.
     /// </summary>
-    public class ITestPaymentPocessor : IPaymentProcessor
+    public class TestPaymentProcessor : IPaymentProcessor
     {
         public string PaymentSystemKey => "TestProcessor";
 

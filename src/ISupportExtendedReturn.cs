@@ -1,7 +1,7 @@
 namespace BankTerminalConnector
 {
     /// <summary>
-    /// 3)Тип для возврата на любую сумму не только последней транзакции 
+    /// Тип для возврата на любую сумму не только последней транзакции 
     /// </summary>
     public interface ISupportExtendedReturn
     {
